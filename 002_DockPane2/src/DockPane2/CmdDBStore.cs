@@ -1,0 +1,44 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.UI;
+
+namespace DockPane2
+{
+    [Transaction(TransactionMode.Manual)]
+    class CmdDBStore : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            Document doc = commandData.Application.ActiveUIDocument.Document;
+            go(doc);
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// force writes even in restricted mode or for a declined model. Without force, either
+        /// condition blocks the write.
+        /// </summary>
+        internal static void go(Document doc, bool force = false)
+        {
+            string header = "==== CmdStore to Model DB: Restricted=" + App.isRestricted;
+            if (force) { header += "  -- FORCED"; }
+            App.DebugPrint(header);
+
+            SNDBStorage schema = new SNDBStorage();
+
+            if (force)
+            {
+                schema.WriteDB(doc, App.sndb);
+            }
+            else
+            {
+                if (!App.isRestricted && !App.UserDeclinedInit.Contains(doc.Title))
+                {
+                    schema.WriteDB(doc, App.sndb);
+                }
+            }
+        }
+    }
+}
