@@ -21,7 +21,7 @@ namespace DockPane2
     /// Revit add-in entry point. State is held in statics so commands, the idling handler and the
     /// external event can reach it without an App instance.
     /// </summary>
-    class App : IExternalApplication
+    partial class App : IExternalApplication
     {
         #region Command State variables
 
@@ -104,33 +104,6 @@ namespace DockPane2
         internal static string RevitVersionName { get; set; }
 
         /// <summary>
-        /// Indexing for databases based on specific file versioning
-        /// </summary>
-        internal const string GUID_schema_database = "6D0B6E50-777C-11E6-BDF4-0800200C9A66";
-        /// <summary>
-        /// The schema GUIDs differ from GUID_schema_database only in the last digit of the first
-        /// group (50, 51, 52, 53). Keep each value unique when adding a schema.
-        /// </summary>
-        internal const string GUID_schema_notes = "6D0B6E51-777C-11E6-BDF4-0800200C9A66";
-        internal const string GUID_schema_edits = "6D0B6E52-777C-11E6-BDF4-0800200C9A66";
-        internal const string GUID_schema_settings = "6D0B6E53-777C-11E6-BDF4-0800200C9A66";
-
-        /// <summary>
-        /// Initial GUIDs for Schema standard
-        /// </summary>
-        internal const string GUID_settings = "6D0B6E41-777C-11E6-BDF4-0800200C9A66"; //Guid available for polymorphism
-        /// <summary>
-        /// GUID_database is the same pattern with 42, next to GUID_settings at 41.
-        /// </summary>
-        internal const string GUID_database = "6D0B6E42-777C-11E6-BDF4-0800200C9A66";
-
-        /// <summary>
-        /// Fixed dockable pane id. Revit tracks the pane by this value, so changing it registers a
-        /// different pane.
-        /// </summary>
-        internal const string GUID_pane = "6D0B6E43-777C-11E6-BDF4-0800200C9B66";
-
-        /// <summary>
         /// Object to house StiKeyNotes Data during licensing
         /// </summary>
         internal static LicenseValidator myLicense { get; set; } = null;
@@ -159,7 +132,6 @@ namespace DockPane2
         /// is rotated once per session.
         /// </summary>
         static bool firstload = true;
-        internal static string AssemblyCheck = "2016";
 
         /// <summary>
         /// Posts synthetic key messages to a window through the Win32 message queue.
@@ -268,6 +240,7 @@ namespace DockPane2
                         UserDeclinedInit.Contains(_uiapp.ActiveUIDocument.Document.Title))
                     { return true; }
                 }
+                if (_uiapp.ActiveUIDocument == null || !Util.isDatabaseRegistered(_uiapp.ActiveUIDocument.Document)) return true;
                 return false;
             }
         }
@@ -365,14 +338,6 @@ namespace DockPane2
             }
         }
 
-        public Result OnShutdown(UIControlledApplication a)
-        {
-            // Throws if ApplicationInitialized never fired, because _windowsInterceptor is only
-            // created there.
-            _windowsInterceptor.Stop();
-            return Result.Succeeded;
-        }
-
         #endregion
 
         /// <summary>
@@ -444,6 +409,8 @@ namespace DockPane2
             // detaches both of them.
             doc.DocumentSaved += Application_DocumentSaved;
             doc.DocumentSavedAs += Application_DocumentSavedAs;
+
+            Util.UpdateWindowLabel();
         }
 
         private void Application_DocumentSaved(object sender, DocumentSavedEventArgs args)
@@ -455,6 +422,7 @@ namespace DockPane2
             doc.DocumentSavedAs -= Application_DocumentSavedAs;
 
             NewDocInit(doc);
+            Util.UpdateWindowLabel();
         }
 
         private void Application_DocumentSavedAs(object sender, DocumentSavedAsEventArgs args)
@@ -464,6 +432,7 @@ namespace DockPane2
             doc.DocumentSavedAs -= Application_DocumentSavedAs;
 
             NewDocInit(doc);
+            Util.UpdateWindowLabel();
         }
 
         private void Application_DocumentSynced(object sender, DocumentSynchronizedWithCentralEventArgs args)
@@ -474,6 +443,7 @@ namespace DockPane2
             // Revit API work has to run inside the ExternalEvent handler. Raise only queues it and
             // does not run it immediately.
             Event.Raise();
+            Util.UpdateWindowLabel();
         }
 
         private void NewDocInit(Document doc)
@@ -643,8 +613,7 @@ namespace DockPane2
                 // times it stays usable.
                 if (ClassName.ToString() == "Keynotes" && currentAction.cmdType == CommandType.PlaceNote)
                 {
-                    Win32.Functions.SendMessage(hwnd, (uint)Win32.WindowsMessages.WM_CLOSE,
-                        (int)Win32.WindowActivate.WA_INACTIVE, 0);
+                    Win32.Functions.SendMessage(hwnd, Win32.Constants.WM_CLOSE, 0, 0);
                     DebugPrint("Dropped Revit Keynote Dialog");
                     DebugPrint("Keynote window processed");
                 }
@@ -675,6 +644,7 @@ namespace DockPane2
             try
             {
                 a.ViewActivated += new EventHandler<ViewActivatedEventArgs>(OnViewActivated);
+                a.DockableFrameVisibilityChanged += A_DockableFrameVisibilityChanged;
             }
             catch (Exception ex)
             {
@@ -705,20 +675,8 @@ namespace DockPane2
         {
             noteWindow = new Page1();
             paneId = new DockablePaneId(new Guid(GUID_pane));
-            a.RegisterDockablePane(paneId, Properties.Strings.PaneTitle, noteWindow as IDockablePaneProvider);
+            a.RegisterDockablePane(paneId, BuildOptionStrings.getString(BuildOptionStrings.StringName.PaneTitle), noteWindow as IDockablePaneProvider);
         }
-
-        private void A_DockableFrameVisibilityChanged(object sender, DockableFrameVisibilityChangedEventArgs e)
-        {
-            // The flag stores the inverse of the last IsShown. Equality here therefore means the
-            // visibility actually changed since the last call.
-            if (_uictrlapp.GetDockablePane(paneId).IsShown() == lastPaneVisibility)
-            {
-                lastPaneVisibility = !_uictrlapp.GetDockablePane(paneId).IsShown();
-                CmdPaneVisibility.NoteWindow_IsVisibleChanged();
-            }
-        }
-
 
         #endregion
         #region Log Files
@@ -761,6 +719,7 @@ namespace DockPane2
 
         internal static void LogError(Exception ex)
         {
+            DebugPrint("**** ERROR: " + ex.ToString());
         }
         #endregion
 

@@ -21,10 +21,8 @@ namespace DockPane2
   /// is loaded.
   /// </summary>
   [Transaction(TransactionMode.Manual)]
-  class CmdAbout : IExternalCommand
+  partial class CmdAbout : IExternalCommand
   {
-    const string _description = "A simple keynote manager for Revit.";
-
     public Result Execute(
       ExternalCommandData commandData,
       ref string message,

@@ -14,7 +14,7 @@ namespace DockPane2
    /// .rvt project files may show the pane.
    /// </summary>
    [Transaction(TransactionMode.Manual)]
-   class CmdPaneVisibility : IExternalCommand
+   partial class CmdPaneVisibility : IExternalCommand
    {
       /// <summary>
       /// Set when the add-in hid the pane, so Show() without force can bring it back.
@@ -69,35 +69,6 @@ namespace DockPane2
       internal static void RegisterPane(ref UIControlledApplication uiapp)
       {
       }
-      /// <summary>
-      /// Any close not done through HideByApp is counted as a user close.
-      /// </summary>
-      internal static void NoteWindow_IsVisibleChanged()
-      {
-         if (!(App._uictrlapp.GetDockablePane(App.paneId).IsShown()) && !HiddenByApp)
-         {
-            CmdPaneVisibility.HiddenByUser = true;
-         }
-      }
-      /// <summary>
-      /// Both flags are reset so a pane opened or closed from the command is neither reopened nor
-      /// held shut by earlier state.
-      /// </summary>
-      private static void toggle()
-      {
-         if (App._uictrlapp.GetDockablePane(App.paneId).IsShown())
-         {
-            CmdPaneVisibility.HiddenByUser = true;
-            CmdPaneVisibility.HiddenByApp = false;
-            Hide();
-         }
-         else
-         {
-            CmdPaneVisibility.HiddenByUser = false;
-            CmdPaneVisibility.HiddenByApp = false;
-            Show(true);
-         }
-      }
       internal static void Show(bool forceShow = false)
       {
          try
@@ -135,30 +106,6 @@ namespace DockPane2
          {
             App.LogError(e);
             App.DebugPrint("     Error hiding main pane." + "\n" + e.Message);
-         }
-      }
-      /// <summary>
-      /// HiddenByApp is set only if the pane was actually open, so a pane that was already closed
-      /// is not later reopened by Show().
-      /// </summary>
-      internal static void HideByApp()
-      {
-         try
-         {
-            DockablePane tmpPane = App._uictrlapp.GetDockablePane(App.paneId);
-            // The pane may not exist yet when no document has been loaded.
-            if (tmpPane == null) { return; }
-            if (tmpPane.IsShown())
-            {
-               App.DebugPrint("---- hiding by application command");
-               CmdPaneVisibility.HiddenByApp = true;
-            }
-            CmdPaneVisibility.Hide();
-         }
-         catch (Exception e)
-         {
-            App.LogError(e);
-            App.DebugPrint("**** Hide NotePane created and error. No Document Loaded.");
          }
       }
       #endregion

@@ -8,7 +8,7 @@ using DockPane2;
 namespace DockPane2
 {
    [Transaction(TransactionMode.ReadOnly)]
-   class Cmd_DEBUG : Autodesk.Revit.UI.IExternalCommand
+   partial class Cmd_DEBUG : Autodesk.Revit.UI.IExternalCommand
    {
       public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
       {

@@ -197,7 +197,6 @@ namespace DockPane2
             {
                 App.currentAction.cmdData.Disable();
                 App.currentAction.cmdType = CommandType.Delete;
-                App.sndb.notes.Add(App.currentAction.cmdData);
                 App.Event.Raise();
             }
             else

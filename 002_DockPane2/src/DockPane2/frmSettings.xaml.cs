@@ -286,6 +286,7 @@ namespace DockPane2
         /// </summary>
         private void btnReleaseLicense_Click(object sender, RoutedEventArgs e)
         {
+            Licensing.Management.CancelLeasedLicense();
             App.DeactivateLicense();
             Properties.Settings.Default.LicenseSurrendered = true;
             Properties.Settings.Default.Save();

@@ -183,7 +183,7 @@ namespace DockPane2.Licensing
         /// <summary>
         /// Holds the most recent prompt; every call to ActivationMethodSelect replaces it.
         /// </summary>
-        public static frmActivationPrompt activationPrompt = null;
+        public static frmActivationPrompt activationPrompt;
 
         /// <summary>
         /// Prompts the user for the way to obtain a license and runs the chosen workflow
