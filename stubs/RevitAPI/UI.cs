@@ -273,6 +273,14 @@ namespace Autodesk.Revit.UI
             posted = null;
         }
 
+        // host: drops the raised external events without running them; returns how many there were
+        public int DiscardRaisedEvents()
+        {
+            int count = ExternalEvent.raised.Count;
+            ExternalEvent.raised.Clear();
+            return count;
+        }
+
         // host: the keynote tool places one keynote tag on the wall in the active view
         public IndependentTag PlaceKeynote()
         {
