@@ -224,8 +224,8 @@ namespace DockPane2
             get
             {
                 // The checks run in order and the first match restricts. Unlicensed, the
-                // restricted setting, no UIApplication yet, or a declined active document each
-                // return true.
+                // restricted setting, no UIApplication yet, a declined active document, no active
+                // document or one without a stored database each return true.
                 if (!isLicensed) return true;
                 if (Properties.Settings.Default.RestrictedMode) return true;
 

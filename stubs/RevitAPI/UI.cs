@@ -358,11 +358,6 @@ namespace Autodesk.Revit.UI
             if (chosen != TaskDialogCommonButtons.None) { return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), chosen.ToString()); }
             return TaskDialogResult.Close;
         }
-
-        public static TaskDialogResult Show(string title, string mainInstruction)
-        {
-            return new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
-        }
     }
 }
 

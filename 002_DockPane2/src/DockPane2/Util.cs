@@ -81,7 +81,7 @@ namespace DockPane2
         /// </summary>
         internal static void RefreshRevitKeynoteTable(Document doc)
         {
-            if (null == App.sndb || App.sndb.settings.noteFilePath == "") { return; }
+            if (App.sndb.settings.noteFilePath == "") { return; }
             App.DebugPrint("  -- Reload keynote table from " + App.sndb.settings.noteFilePath);
             ModelPath notePath = ModelPathUtils.ConvertUserVisiblePathToModelPath(App.sndb.settings.noteFilePath);
             KeynoteTable.GetKeynoteTable(doc).LoadFrom(ExternalResourceReference.CreateLocalResource(doc,
