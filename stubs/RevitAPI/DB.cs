@@ -42,7 +42,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+#pragma warning disable 67 // the host closes no document
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
+#pragma warning restore 67
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
@@ -50,7 +52,6 @@ namespace Autodesk.Revit.ApplicationServices
         // host
         public void RaiseApplicationInitialized() { ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs()); }
         public void RaiseDocumentOpened(Autodesk.Revit.DB.Document doc) { DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc)); }
-        public void RaiseDocumentClosed() { DocumentClosed?.Invoke(this, new DocumentClosedEventArgs()); }
         public void RaiseDocumentCreated(Autodesk.Revit.DB.Document doc) { DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc)); }
         public void RaiseDocumentChanged(DocumentChangedEventArgs args) { DocumentChanged?.Invoke(this, args); }
         public void RaiseDocumentSynchronizedWithCentral(Autodesk.Revit.DB.Document doc) { DocumentSynchronizedWithCentral?.Invoke(this, new DocumentSynchronizedWithCentralEventArgs(doc)); }

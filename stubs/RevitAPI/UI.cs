@@ -80,8 +80,7 @@ namespace Autodesk.Revit.UI
     {
         readonly UIControlledApplication owner;
         bool shown;
-        internal DockablePane(UIControlledApplication owner, DockablePaneId id) { this.owner = owner; Id = id; }
-        public DockablePaneId Id { get; }
+        internal DockablePane(UIControlledApplication owner) { this.owner = owner; }
         public bool IsShown() { return shown; }
         public void Show() { SetShown(true); }
         public void Hide() { SetShown(false); }
@@ -89,7 +88,7 @@ namespace Autodesk.Revit.UI
         {
             if (shown == value) { return; }
             shown = value;
-            owner.RaiseDockableFrameVisibilityChanged(this);
+            owner.RaiseDockableFrameVisibilityChanged();
         }
     }
 
@@ -176,7 +175,7 @@ namespace Autodesk.Revit.UI
 
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
-            panes[id.Guid] = new DockablePane(this, id);
+            panes[id.Guid] = new DockablePane(this);
             provider?.SetupDockablePane(new DockablePaneProviderData());
         }
 
@@ -189,8 +188,8 @@ namespace Autodesk.Revit.UI
 
         internal void RaiseIdling(UIApplication sender) { Idling?.Invoke(sender, new IdlingEventArgs()); }
         internal void RaiseViewActivated(UIApplication sender, View previous, View current) { ViewActivated?.Invoke(sender, new ViewActivatedEventArgs(previous, current)); }
-        internal void RaiseDockableFrameVisibilityChanged(DockablePane pane)
-        { DockableFrameVisibilityChanged?.Invoke(this, new DockableFrameVisibilityChangedEventArgs(pane.Id, pane.IsShown())); }
+        internal void RaiseDockableFrameVisibilityChanged()
+        { DockableFrameVisibilityChanged?.Invoke(this, new DockableFrameVisibilityChangedEventArgs()); }
     }
 
     public class UIDocument
@@ -372,12 +371,7 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
     }
 
-    public class DockableFrameVisibilityChangedEventArgs : EventArgs
-    {
-        public DockableFrameVisibilityChangedEventArgs(DockablePaneId paneId, bool shown) { PaneId = paneId; DockableFrameShown = shown; }
-        public DockablePaneId PaneId { get; }
-        public bool DockableFrameShown { get; }
-    }
+    public class DockableFrameVisibilityChangedEventArgs : EventArgs { }
 }
 
 namespace Autodesk.Revit.UI.Selection
