@@ -39,7 +39,10 @@ public class StartTests
         using (var h = new AddinHost())
         using (var server = new HttpListener())
         {
-            int port = 18000 + Environment.ProcessId % 1000;
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
             server.Start();
             Settings.Default.UpdateFeedUrl = "http://127.0.0.1:" + port + "/version.txt";
