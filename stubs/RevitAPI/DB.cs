@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; }
         public string UniqueId { get; internal set; }
-        public string Name { get; set; }
+        public string Name { get; }
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {

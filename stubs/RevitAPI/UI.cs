@@ -105,7 +105,7 @@ namespace Autodesk.Revit.UI
     {
         protected RibbonItemData(string name, string text) { Name = name; Text = text; }
         public string Name { get; }
-        public string Text { get; set; }
+        public string Text { get; }
         public string ToolTip { get; set; }
         public object Image { get; set; }
         public object LargeImage { get; set; }
