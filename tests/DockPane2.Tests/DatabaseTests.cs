@@ -142,10 +142,10 @@ public class DatabaseTests
             noteData w1 = App.sndb.notes.Single(n => n.tag == "W1");
             w1.AddEdit(new editData("W1", "Edited", w1.parent, "someone"));
             App.sndb.notes.Single(n => n.tag == "W2").Disable();
-            CmdDBStore.go(doc);
+            h.Host.RunCommand("CmdDBStore");
 
             App.sndb = new SNDB("other");
-            CmdDBRetrive.go(doc);
+            h.Host.RunCommand("CmdDBRetrive");
             noteData back = App.sndb.notes.Single(n => n.tag == "W1");
             Assert.Equal(w1._id, back._id);
             Assert.Equal(new[] { "Edited", "Gypsum board" }, back._editHistory.Select(e => e._note));
@@ -189,14 +189,19 @@ public class DatabaseTests
         {
             Document doc = h.Open("A.rvt");
             var tags = new[] { PlaceTag(h), PlaceTag(h), PlaceTag(h) };
-            RvtNotes.SetKeynote(doc, tags[0].Id, "W1");
-            RvtNotes.SetKeynote(doc, tags[1].Id, "W1");
-            RvtNotes.SetKeynote(doc, tags[2].Id, "W2");
-            Assert.Equal("W1", tags[0].TagText);
-            Assert.Equal(2, RvtNotes.CountInstances(doc, "W1"));
-            Assert.Equal(new[] { tags[2] }, RvtNotes.GatherReferences(doc, "W2"));
+            using (Transaction t = new Transaction(doc, "Set keynote tag"))
+            {
+                t.Start();
+                RvtNotes.SetKeynote(doc, tags[0].Id, "W1");
+                RvtNotes.SetKeynote(doc, tags[1].Id, "W1");
+                RvtNotes.SetKeynote(doc, tags[2].Id, "W2");
+                Assert.Equal("W1", tags[0].TagText);
+                Assert.Equal(2, RvtNotes.CountInstances(doc, "W1"));
+                Assert.Equal(new[] { tags[2] }, RvtNotes.GatherReferences(doc, "W2"));
 
-            RvtNotes.UpdateReferences(doc, "W1", "W1A");
+                RvtNotes.UpdateReferences(doc, "W1", "W1A");
+                t.Commit();
+            }
             Assert.Equal(0, RvtNotes.CountInstances(doc, "W1"));
             Assert.Equal(2, RvtNotes.CountInstances(doc, "W1A"));
             Assert.Equal("W2", tags[2].TagText);

@@ -111,6 +111,17 @@ public class StartTests
     }
 
     [Fact]
+    public void ReleasingALeaseWithNoLicenceServiceLogsTheError()
+    {
+        using (var h = new AddinHost())
+        {
+            Settings.Default.B_AdvancedLogging = true;
+            Management.CancelLeasedLicense();
+            Assert.Contains("**** ERROR:", File.ReadAllText(Path.Combine(h.Dir, "session.log")));
+        }
+    }
+
+    [Fact]
     public void AnExternalLicenceFileIsLoadedOnlyWhenNoLicenceIsStored()
     {
         using (var h = new AddinHost())

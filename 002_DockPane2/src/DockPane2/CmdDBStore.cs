@@ -12,7 +12,13 @@ namespace DockPane2
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             Document doc = commandData.Application.ActiveUIDocument.Document;
-            go(doc);
+            // The model's storage can be written only inside a started transaction.
+            using (Transaction t = new Transaction(doc, "Store keynote database to model"))
+            {
+                t.Start();
+                go(doc);
+                t.Commit();
+            }
             return Result.Succeeded;
         }
 

@@ -154,8 +154,8 @@ namespace DockPane2
                   break;
                case CommandType.Delete:
                   tNote.Start();
-                  // Restricted users only round-trip the file; others store the change, reload the
-                  // table and retrieve the result.
+                  // Restricted users only round-trip the file; others store the change, write the
+                  // file, reload the table from it and retrieve the result.
                   if (App.isRestricted)
                   {
                      CmdDBExport.go(tDoc);
@@ -164,6 +164,7 @@ namespace DockPane2
                   else
                   {
                      CmdDBStore.go(tDoc, false);
+                     CmdDBExport.go(tDoc);
                      Util.RefreshRevitKeynoteTable(tDoc);
                      CmdDBRetrive.go(tDoc);
                   }
@@ -231,12 +232,12 @@ namespace DockPane2
                   App._added_element_ids = new List<ElementId>();
                   break;
                case CommandType.Locate:
-                  // The report is only opened for users who are not restricted.
+                  // The report is only opened for users who are not restricted. It shows itself, or
+                  // only its message when the keynote has no placed instance.
                   if (!App.isRestricted)
                   {
                      tNote.Start();
-                     InstanceReport reportWindow = new InstanceReport(tDoc);
-                     reportWindow.Show();
+                     new InstanceReport(tDoc);
                      tNote.Commit();
                   }
                   break;

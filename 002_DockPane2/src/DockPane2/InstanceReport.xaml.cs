@@ -27,8 +27,7 @@ namespace DockPane2
 			var instanceList = RvtNotes.GatherReferences(doc, activeNote.tag);
 			header.Text = "Instance report for keynote " + activeNote.tag;
 
-			// With no placed instances the window closes from inside its constructor, so the
-			// caller gets a window that is already closed.
+			// With no placed instances only the message is shown: the window closes unshown.
 			if (instanceList.Count == 0)
 			{
 				Util.InfoMsg("Keynote " + activeNote.tag + " not found within the active model");
@@ -206,6 +205,7 @@ namespace DockPane2
 				// sheet lookup.
 				containerGrid.Children.Add(sheetName);
 			}
+			Show();
 		}
 
 		private void delBut_Click(object sender, RoutedEventArgs e)

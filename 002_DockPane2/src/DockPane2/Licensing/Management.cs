@@ -139,22 +139,29 @@ namespace DockPane2.Licensing
         /// <returns></returns>
         internal async static void CancelLeasedLicense()
         {
-            // Async void: callers cannot await or observe failures, the response is never read,
-            // and local license state is left unchanged.
+            // Async void: callers cannot await it, so a failure is logged here. The response is
+            // never read, and local license state is left unchanged.
             App.DebugPrint(@"==== Cancel Floating License Lease - for LicenseGUID listed in settings");
-            licenseInfo = new LicenseContent();
-            CollectInfo(ref licenseInfo);
-
-            using (HttpClient client = new HttpClient())
+            try
             {
+                licenseInfo = new LicenseContent();
+                CollectInfo(ref licenseInfo);
 
-                var values = new Dictionary<string, string>
+                using (HttpClient client = new HttpClient())
                 {
-                    {"LicenseGUID",     licenseInfo.LicenseGUID},
-                    {"MachineGUID",     licenseInfo.MachineGUID}
-                };
-                var response = await client.PostAsync("https://licenses.example/activation/Cancel_Floating_Lease.ashx", new FormUrlEncodedContent(values));
-            }        //using client
+
+                    var values = new Dictionary<string, string>
+                    {
+                        {"LicenseGUID",     licenseInfo.LicenseGUID},
+                        {"MachineGUID",     licenseInfo.MachineGUID}
+                    };
+                    var response = await client.PostAsync("https://licenses.example/activation/Cancel_Floating_Lease.ashx", new FormUrlEncodedContent(values));
+                }        //using client
+            }
+            catch (System.Exception e)
+            {
+                App.LogError(e);
+            }
         }
 
 
