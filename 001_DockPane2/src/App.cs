@@ -375,19 +375,27 @@ namespace DockPane2
             if (args.Status == RevitAPIEventStatus.Completed)
             {
                 var doc = args.Document as Document;
-                // Remove-then-Add overwrites the entry without the exception that Add throws on a
-                // duplicate key.
-                if (DB_lookup.ContainsKey(doc.Title)) DB_lookup.Remove(doc.Title);
-                // Stores the current static sndb under the opened title. The value is whatever
-                // sndb held at this moment.
-                DB_lookup.Add(doc.Title, sndb);
+                // The database of the model that is still active, which go replaces with the
+                // opened model's.
+                SNDB activeDB = sndb;
                 Boolean CheckForInit;
 
                 /// Suppress warning messages if we are in restricted mode to reduce user frustration
-                CheckForInit = Properties.Settings.Default.B_PromptForInit && !isRestricted && !Properties.Settings.Default.LicenseSurrendered;
+                CheckForInit = Properties.Settings.Default.B_PromptForInit && isLicensed && !Properties.Settings.Default.RestrictedMode && !Properties.Settings.Default.LicenseSurrendered;
 
                 if (UserDeclinedInit == null) CmdInitialize.go(doc, CheckForInit);
                 else if (!UserDeclinedInit.Contains(doc.Title)) CmdInitialize.go(doc, CheckForInit);
+
+                // When go gave the opened model a database, it is stored under the opened title,
+                // where OnViewActivated finds it, and the active model keeps its own until then.
+                if (sndb != activeDB)
+                {
+                    // Remove-then-Add overwrites the entry without the exception that Add throws on
+                    // a duplicate key.
+                    if (DB_lookup.ContainsKey(doc.Title)) DB_lookup.Remove(doc.Title);
+                    DB_lookup.Add(doc.Title, sndb);
+                    if (_uiapp != null && _uiapp.ActiveUIDocument != null) sndb = activeDB;
+                }
 
                 if (isActive) CmdPaneVisibility.Show();
             }
@@ -450,7 +458,7 @@ namespace DockPane2
         {
             Boolean CheckForInit;
 
-            CheckForInit = Properties.Settings.Default.B_PromptForInit && !isRestricted && !Properties.Settings.Default.LicenseSurrendered;
+            CheckForInit = Properties.Settings.Default.B_PromptForInit && isLicensed && !Properties.Settings.Default.RestrictedMode && !Properties.Settings.Default.LicenseSurrendered;
 
             // We only want to init new files if they aren't in our do not init list.
             if (UserDeclinedInit.Count != 0)
@@ -540,8 +548,9 @@ namespace DockPane2
                         Activate();
                     }
 
-                    currentAction.cmdType = CommandType.Refresh;
-                    Event.Raise();
+                    // An action go queued for this model (Register, Retrieve or Import) is kept: its
+                    // steps refresh the pane too.
+                    if (Event.Raise() == ExternalEventRequest.Accepted) currentAction.cmdType = CommandType.Refresh;
 
                 }
                 catch (Exception ex)

@@ -29,6 +29,11 @@ namespace Autodesk.Revit.Exceptions
     {
         public InvalidOperationException(string message) : base(message) { }
     }
+
+    public class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
+    }
 }
 
 namespace Autodesk.Revit.ApplicationServices
@@ -42,9 +47,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
-#pragma warning disable 67 // the host closes no document
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
-#pragma warning restore 67
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
@@ -52,6 +55,7 @@ namespace Autodesk.Revit.ApplicationServices
         // host
         public void RaiseApplicationInitialized() { ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs()); }
         public void RaiseDocumentOpened(Autodesk.Revit.DB.Document doc) { DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc)); }
+        public void RaiseDocumentClosed() { DocumentClosed?.Invoke(this, new DocumentClosedEventArgs()); }
         public void RaiseDocumentCreated(Autodesk.Revit.DB.Document doc) { DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc)); }
         public void RaiseDocumentChanged(DocumentChangedEventArgs args) { DocumentChanged?.Invoke(this, args); }
         public void RaiseDocumentSynchronizedWithCentral(Autodesk.Revit.DB.Document doc) { DocumentSynchronizedWithCentral?.Invoke(this, new DocumentSynchronizedWithCentralEventArgs(doc)); }
@@ -76,10 +80,16 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
+        readonly Element owner;
         string value;
-        internal Parameter(string value) { this.value = value; }
+        internal Parameter(Element owner, string value) { this.owner = owner; this.value = value; }
         public string AsString() { return value; }
-        public bool Set(string value) { this.value = value; return true; }
+        public bool Set(string value)
+        {
+            owner.Document.AssertModifiable();
+            this.value = value;
+            return true;
+        }
     }
 
     public class Element
@@ -99,9 +109,13 @@ namespace Autodesk.Revit.DB
             return parameters.TryGetValue(parameterId, out p) ? p : null;
         }
         // host
-        public void AddParameter(BuiltInParameter parameterId, string value) { parameters[parameterId] = new Parameter(value); }
+        public void AddParameter(BuiltInParameter parameterId, string value) { parameters[parameterId] = new Parameter(this, value); }
 
-        public void SetEntity(Entity entity) { entities[entity.SchemaGUID] = entity; }
+        public void SetEntity(Entity entity)
+        {
+            Document.AssertModifiable();
+            entities[entity.SchemaGUID] = entity;
+        }
         public Entity GetEntity(Schema schema)
         {
             Entity e;
@@ -149,6 +163,7 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<Element> elements = new List<Element>();
         internal readonly List<ElementId> added = new List<ElementId>();
+        internal bool modifiable;
         int nextId = 1;
 
         // host: a model at the path ("" for a new, unsaved one), with one plan view and one wall
@@ -178,6 +193,12 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) { return elements.FirstOrDefault(e => e.Id.Equals(id)); }
         public Element GetElement(string uniqueId) { return elements.FirstOrDefault(e => e.UniqueId == uniqueId); }
+
+        /// <summary>Revit refuses a change of the model while no transaction is started.</summary>
+        internal void AssertModifiable()
+        {
+            if (!modifiable) { throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException(); }
+        }
 
         void SetPath(string path)
         {
@@ -209,7 +230,8 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus { Uninitialized, Started, Committed, RolledBack }
 
-    /// <summary>On commit the host raises DocumentChanged with the name and the added elements.</summary>
+    /// <summary>The model can be changed only while one is started. On commit the host raises
+    /// DocumentChanged with the name and the added elements.</summary>
     public class Transaction : IDisposable
     {
         readonly Document doc;
@@ -222,12 +244,14 @@ namespace Autodesk.Revit.DB
         {
             if (status == TransactionStatus.Started) { throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transaction already started."); }
             doc.added.Clear();
+            doc.modifiable = true;
             return status = TransactionStatus.Started;
         }
         public TransactionStatus Commit()
         {
             if (status != TransactionStatus.Started) { throw new Autodesk.Revit.Exceptions.InvalidOperationException("Transaction not started."); }
             status = TransactionStatus.Committed;
+            doc.modifiable = false;
             var args = new DocumentChangedEventArgs(doc, name, doc.added.ToList());
             doc.added.Clear();
             doc.Application.RaiseDocumentChanged(args);
@@ -238,6 +262,7 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) { return; }
             doc.elements.RemoveAll(e => doc.added.Contains(e.Id));
             doc.added.Clear();
+            doc.modifiable = false;
             status = TransactionStatus.RolledBack;
         }
     }
@@ -312,6 +337,7 @@ namespace Autodesk.Revit.DB
 
         public void LoadFrom(ExternalResourceReference resource, KeyBasedTreeEntriesLoadResults results)
         {
+            Document.AssertModifiable();
             file = resource.Path;
             entries = new List<KeyBasedTreeEntry>();
             if (!File.Exists(file.Path)) { return; }

@@ -208,6 +208,7 @@ namespace Autodesk.Revit.UI
     public class UIApplication
     {
         readonly List<Document> documents = new List<Document>();
+        readonly Dictionary<string, Document> closed = new Dictionary<string, Document>();
         RevitCommandId posted;
 
         // host
@@ -225,16 +226,30 @@ namespace Autodesk.Revit.UI
         public UIControlledApplication ControlledUI { get; }
         public bool KeynoteToolRunning { get; private set; }
 
-        // host: opens a model (a new, unsaved one for ""), optionally with its keynote file, and activates it
+        // host: opens a model (a new, unsaved one for ""), optionally with its keynote file, and activates it;
+        // a model closed before is opened again with all it held (its storage and keynote table)
         public Document OpenDocument(string path, string keynoteFile = null)
         {
-            var doc = new Document(Application, path);
+            Document doc;
+            if (!closed.TryGetValue(path, out doc)) { doc = new Document(Application, path); }
+            closed.Remove(path);
             if (keynoteFile != null) { LoadKeynotes(doc, keynoteFile); }
             documents.Add(doc);
             if (path.Length == 0) { Application.RaiseDocumentCreated(doc); }
             else { Application.RaiseDocumentOpened(doc); }
             ActivateView(doc.ActiveView);
             return doc;
+        }
+
+        // host: closes a model; when it was the active one, the last other open model becomes active
+        public void CloseDocument(Document doc)
+        {
+            documents.Remove(doc);
+            if (doc.PathName.Length != 0) { closed[doc.PathName] = doc; }
+            Application.RaiseDocumentClosed();
+            if (ActiveUIDocument == null || ActiveUIDocument.Document != doc) { return; }
+            ActiveUIDocument = null;
+            if (documents.Count > 0) { ActivateView(documents[documents.Count - 1].ActiveView); }
         }
 
         // host: Keynoting Settings: points the keynote table at a file

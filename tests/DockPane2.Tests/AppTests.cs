@@ -13,16 +13,19 @@ public class AppTests
     const string Keynotes = "WALLS\t\t\nW1\tGypsum board\tWALLS\n";
 
     [Fact]
-    public void OpeningAModelWhileAnInitializedOneIsActivePromptsForInitialization()
+    public void WithALicenceOpeningAModelWithoutADatabasePromptsWhetherOrNotAnotherIsActive()
     {
         using (var h = new AddinHost())
         {
-            h.Registered("B.rvt", Keynotes);
-            h.Out.GetStringBuilder().Clear();
-            h.Answer("4\n");
-            h.Open("A.rvt");
-            Assert.Contains("StiKeyNotes database has not been initialized for this Revit Model file.", h.Out.ToString());
-            Assert.Contains("A.rvt", App.UserDeclinedInit);
+            App.ActivateLicense();
+            foreach (string model in new[] { "A.rvt", "B.rvt" })
+            {
+                h.Out.GetStringBuilder().Clear();
+                h.Answer("4\n");
+                h.Open(model);
+                Assert.Contains("StiKeyNotes database has not been initialized for this Revit Model file.", h.Out.ToString());
+                Assert.Contains(model, App.UserDeclinedInit);
+            }
         }
     }
 
@@ -39,23 +42,58 @@ public class AppTests
     }
 
     [Fact]
-    public void SwitchingViewsBetweenModelsKeepsADatabasePerModel()
+    public void OpeningAndSwitchingModelsKeepsADatabasePerModel()
     {
         using (var h = new AddinHost())
         {
-            Document a = h.Open("A.rvt");
-            Document b = h.Open("B.rvt");
-            h.Host.ActivateView(a.ActiveView);
-            h.Host.ActivateView(b.ActiveView);
-            SNDB dbB = App.sndb;
-            h.Host.ActivateView(a.ActiveView);
-            SNDB dbA = App.sndb;
-            Assert.NotSame(dbA, dbB);
-            h.Host.ActivateView(b.ActiveView);
-            Assert.Same(dbB, App.sndb);
-            h.Host.ActivateView(a.ActiveView);
-            Assert.Same(dbA, App.sndb);
+            Document annex = h.Registered("Annex.rvt", "A1\tAnnex wall\n");
+            Document tower = h.Registered("Tower.rvt", "T1\tTower roof\n");
+            h.Host.ActivateView(annex.ActiveView);
+            Assert.Equal(new[] { "A1" }, App.sndb.notes.Select(n => n.tag));
+            h.Host.ActivateView(tower.ActiveView);
+            Assert.Equal(new[] { "T1" }, App.sndb.notes.Select(n => n.tag));
+
+            // A new model declined beside Tower keeps its queued Import, and Tower its notes.
+            h.Answer("4\n");
+            h.Open("Hall.rvt", "H1\tHall floor\n");
+            Assert.Equal(CommandType.Import, App.currentAction.cmdType);
+            h.Host.DiscardRaisedEvents();
+            h.Host.ActivateView(tower.ActiveView);
+            Assert.Equal(new[] { "T1" }, App.sndb.notes.Select(n => n.tag));
+
+            h.Host.ActivateView(annex.ActiveView);
             Assert.Equal(CommandType.Refresh, App.currentAction.cmdType);
+            App.sndb.notes.Add(new noteData("A2", "Annex door", "0", "me"));
+            h.Host.RunCommand("CmdDBStore");
+            Assert.Equal(new[] { "A1", "A2" }, SNDBStorage.ReadDB(annex).notes.Select(n => n.tag));
+            Assert.Equal(new[] { "T1" }, SNDBStorage.ReadDB(tower).notes.Select(n => n.tag));
+        }
+    }
+
+    [Fact]
+    public void AnInitializedModelOpenedInARestrictedSessionShowsItsKeynoteTable()
+    {
+        using (var h = new AddinHost())
+        {
+            Document a = h.Registered("A.rvt", Keynotes);
+            h.Host.CloseDocument(a);
+            // Revit started again: unlicensed, with no database held.
+            h.Call("InitializeLocals", h.Host.ControlledUI);
+            App.sndb = null;
+
+            h.Open("A.rvt");
+            Assert.Equal(CommandType.Retrieve, App.currentAction.cmdType);
+            // The Retrieve action's steps, as ExternalEventSKN runs them.
+            using (Transaction t = new Transaction(a, "Update Keynotes Panel"))
+            {
+                t.Start();
+                CmdDBRetrive.go(a);
+                CmdDBImport.go(a);
+                CmdDBExport.go(a);
+                Util.RefreshRevitKeynoteTable(a);
+                t.Commit();
+            }
+            Assert.Equal(new[] { "W1", "WALLS" }, App.sndb.notes.Select(n => n.tag));
         }
     }
 

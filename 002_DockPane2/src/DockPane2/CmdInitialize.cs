@@ -152,6 +152,10 @@ namespace DockPane2
             else
             {
                 App.DebugPrint("     (Initialize) Retrieving Found Database");
+                // The model gets a database of its own until Retrieve reads the stored one; in
+                // restricted mode Retrieve keeps it and its Import step fills it from the keynote
+                // table.
+                App.sndb = new SNDB(currentDoc.ToString());
                 App.Activate();
                 App.currentAction.cmdType = CommandType.Retrieve;
                 App.Event.Raise();
