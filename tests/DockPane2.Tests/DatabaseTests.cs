@@ -60,7 +60,7 @@ public class DatabaseTests
     {
         using (var h = new AddinHost())
         {
-            string file = h.File("in.txt", "B\tText\tA\tignored\nA\nTOO_LONG_TAG_123456789\tx\nC\tNo parent\nD\t1\t2\t3\t4\n");
+            string file = h.File("in.txt", "B\tText\tA\tignored\nA\n\nTOO_LONG_TAG_123456789\tx\nC\tNo parent\nD\t1\t2\t3\t4\n");
             List<noteData> notes = CmdDBImport.DirectFromFile(file);
             Assert.Equal(new[] { "A", "B", "C" }, notes.Select(n => n.tag));
             Assert.Equal("", notes[0].note);

@@ -213,9 +213,9 @@ namespace DockPane2
                 while ((line = sr.ReadLine()) != null)              // for each line:
                 {
                     raw = line.Split(splits);                       // & split into array
-                    // Tags over 20 characters drop the whole line. Split always returns at least
-                    // one element, so raw[0] exists and case 0 is never reached.
-                    if (raw[0].Length > 20) { continue; }           // skip lines with keynote too long
+                    // Blank tags and tags over 20 characters drop the whole line. Split always
+                    // returns at least one element, so raw[0] exists and case 0 is never reached.
+                    if (raw[0].Length == 0 || raw[0].Length > 20) { continue; }   // skip blank lines and lines with keynote too long
 
                     // The field count decides what is read. 1 gives a tag with empty text, 2 adds
                     // the text, 3 and 4 add a parent tag (a fourth field is ignored). Five or more

@@ -40,7 +40,9 @@ namespace DockPane2
             else
             {
                 go(doc, !Util.isDatabaseRegistered(doc));
-                if (null != App.sndb)
+                // go may still be awaiting the license check here, so the model itself, not
+                // App.sndb, tells whether it can be initialized.
+                if (isValidDoc(doc))
                 {
                     CmdPaneVisibility.Show(false);
                 }

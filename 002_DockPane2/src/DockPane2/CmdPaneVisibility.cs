@@ -53,13 +53,13 @@ namespace DockPane2
          else
          {
             CmdPaneVisibility.HideByApp();
-            // Hide first so a failed initialise leaves the pane closed; Show() without force
-            // reopens it only because HiddenByApp may have been set by the hide.
+            // Hide first so a failed initialise leaves the pane closed; the user asked for the
+            // pane, so it is then shown whether or not the hide set HiddenByApp.
             CmdInitialize.go(thisDoc, true);
             App.DebugPrint("     (Visibility) Init complete");
             if (App.isActive)
             {
-               CmdPaneVisibility.Show();
+               CmdPaneVisibility.Show(true);
             }
          }
          return Result.Succeeded;

@@ -17,10 +17,9 @@ namespace DockPane2
     public partial class EditHistoryWindow
     {
         /// <summary>
-        /// This is static, so every instance of the window shares the note set by the most recent
-        /// constructor.
+        /// The note this window shows, set by its constructor; each window keeps its own.
         /// </summary>
-        static noteData windowNote;
+        noteData windowNote;
         public EditHistoryWindow()
         {
             this.InitializeComponent();
@@ -545,9 +544,9 @@ namespace DockPane2
                 }
                 else
                 {
-                    // An old word that never occurs anywhere in the new text can only have been
-                    // removed.
-                    if (textB.IndexOf(textA[PA]) == -1)
+                    // An old word that does not occur in the rest of the new text can only have
+                    // been removed.
+                    if (textB.IndexOf(textA[PA], PB) == -1)
                     {
                         reviseText.wordList.Add(textA[PA]);
                         reviseText.changeFlag.Add(-1);

@@ -143,8 +143,7 @@ namespace DockPane2
                   // current Revit user name.
                   App.currentAction.cmdData._editHistory[0]._user = app.Application.Username;
                   App.sndb.notes.Add(App.currentAction.cmdData);
-                  // The result of OrderBy is discarded, so the notes list keeps insertion order.
-                  App.sndb.notes.OrderBy(noteData => noteData.tag);
+                  App.sndb.notes = App.sndb.notes.OrderBy(noteData => noteData.tag).ToList();
                   CmdDBStore.go(tDoc, false);
                   CmdDBExport.go(tDoc);
                   Util.RefreshRevitKeynoteTable(tDoc);
@@ -188,7 +187,7 @@ namespace DockPane2
                   App.currentAction.cmdData._editHistory[0]._user = app.Application.Username;
                   App.sndb.notes.Remove(App.sndb.notes.First(noteData => noteData._id == App.currentAction.cmdData._id));
                   App.sndb.notes.Add(App.currentAction.cmdData);
-                  App.sndb.notes.OrderBy(noteData => noteData.tag);
+                  App.sndb.notes = App.sndb.notes.OrderBy(noteData => noteData.tag).ToList();
                   CmdDBStore.go(tDoc, false);
                   CmdDBExport.go(tDoc);
                   Util.RefreshRevitKeynoteTable(tDoc);

@@ -152,7 +152,8 @@ namespace DockPane2
 				Grid.SetRow(tb4, rowDef);
 				tb4.Padding = new Thickness(5);
 				tb4.VerticalAlignment = VerticalAlignment.Center;
-				tb4.Text = tagSource.Name;
+				// A tag on an element of a linked model has no local element; it reads "n/a".
+				tb4.Text = tagSource == null ? "n/a" : tagSource.Name;
 				containerGrid.Children.Add(tb4);
 
 				// add sheet number

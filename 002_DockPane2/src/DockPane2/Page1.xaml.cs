@@ -91,14 +91,14 @@ namespace DockPane2
             {
                 RevertButton_Click(null, null);
             }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.H)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.H && App.isRestricted == false)
             {
                 App.DebugPrint("keyboard shortcut called - view history");
                 App.currentAction.cmdData = App.sndb.notes.FirstOrDefault(noteData => noteData._id == label_UID.Text);
                 App.currentAction.cmdType = CommandType.History;
                 EditHistoryButton_Click(null, null);
             }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.I)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.I && App.isRestricted == false)
             {
                 App.DebugPrint("keyboard shortcut called - find instances");
                 TrackerButton_Click(null, null);
@@ -721,8 +721,8 @@ namespace DockPane2
                 item.IsExpanded = true;
             }
             
-            if (children.Count > 0)
-                item.ItemsSource = childItems;
+            // Children go into Items, not ItemsSource, so refreshItem can replace one in place.
+            childItems.ForEach(childItem => item.Items.Add(childItem));
 
 
             //apply category formatting for levels w/ child nodes.
@@ -772,6 +772,8 @@ namespace DockPane2
         {
             var item = sender as TreeViewItem;
             this.ExpandedUIDs.Add(item.Uid);
+            // Handled, so the event does not bubble on to the ancestor items.
+            e.Handled = true;
 
         }
 
@@ -780,6 +782,7 @@ namespace DockPane2
             var item = sender as TreeViewItem;
            
             this.ExpandedUIDs.Remove(item.Uid);
+            e.Handled = true;
         }
 
 
@@ -899,7 +902,7 @@ namespace DockPane2
         {
             if (App.currentAction.cmdData != null)
             {
-                if (note_parent.Text != App.currentAction.cmdData.tag)
+                if ((note_parent.SelectedItem as ComboBoxItem)?.Uid != App.currentAction.cmdData.parent)
                 {
                     label_note_parent.FontWeight = FontWeights.Bold;
                     if (!changeTracker.Contains("parent_id"))
@@ -1054,7 +1057,7 @@ namespace DockPane2
 
         public void Dispose()
         {
-            this.Dispose();
+            // The page holds nothing to release.
         }
     }
 }

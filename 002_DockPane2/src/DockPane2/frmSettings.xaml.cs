@@ -146,6 +146,9 @@ namespace DockPane2
             Properties.Settings.Default.B_SaveToUppercase = (Boolean)cbxSaveToUpper.IsChecked;
             Properties.Settings.Default.RestrictedMode = (Boolean)cbxRestrictedMode.IsChecked;
             Properties.Settings.Default.B_DefaultLegendName = txtLegendName.Text;
+            // A placement that does not read as a number keeps the stored value.
+            if (Double.TryParse(txtXLoc.Text, out double xLoc)) { Properties.Settings.Default.B_Place_XLoc = xLoc; }
+            if (Double.TryParse(txtYLoc.Text, out double yLoc)) { Properties.Settings.Default.B_Place_YLoc = yLoc; }
 
             if (doc != null && (doc.PathName.Length > 0))
             {
@@ -506,19 +509,21 @@ namespace DockPane2
         }
 
         /// <summary>
-        /// Expanded is a routed event, so it bubbles to the parent items too; the same Uid may be
-        /// added several times, and Remove only takes away one copy.
+        /// Expanded is a routed event; it is marked handled so it does not bubble on to the parent
+        /// items and record them too.
         /// </summary>
         void treeView_ItemExpanded(object sender, RoutedEventArgs e)
         {
             TreeViewItem item = sender as TreeViewItem;
             ExpandedUIDs.Add(item.Uid);
+            e.Handled = true;
         }
 
         void treeView_ItemCollapsed(object sender, RoutedEventArgs e)
         {
             TreeViewItem item = sender as TreeViewItem;
             ExpandedUIDs.Remove(item.Uid);
+            e.Handled = true;
         }
 
         private void treeView_ItemDrag(object sender, DragEventArgs e)
@@ -533,9 +538,6 @@ namespace DockPane2
 
         private void SettingsNoteTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            // Without braces, only FindSelection depends on this condition, so the selection is
-            // only shown while the tree has at most one root.
-            if (SettingsNoteTree.Items.Count <= 1)
             FindSelection(sender as TreeView);
         }
 
