@@ -722,7 +722,8 @@ namespace DockPane2
             }
             
             // Children go into Items, not ItemsSource, so refreshItem can replace one in place.
-            childItems.ForEach(childItem => item.Items.Add(childItem));
+            foreach (var childItem in childItems)
+                item.Items.Add(childItem);
 
 
             //apply category formatting for levels w/ child nodes.
