@@ -172,15 +172,15 @@ namespace DockPane2
 
                 // Repeat count 1 in the low bits. For example, scan code 0x1E gives lParam
                 // 0x001E0001.
-                uint lParamDown = (uint)(0x1 | scan_code << 16);
+                uint lParamDown = (uint)WH_KEYBOARD_LPARAM.KEYDOWN | scan_code << 16;
                 // KEYUP 0xC0000001 sets the previous-state and transition bits, so 0x1E gives
                 // 0xC01E0001.
-                uint lParamUp = (uint)((uint)WH_KEYBOARD_LPARAM.KEYUP | scan_code << 16);
+                uint lParamUp = (uint)WH_KEYBOARD_LPARAM.KEYUP | scan_code << 16;
 
                 // PostMessage queues the message and does not wait for it to be handled, so the
                 // key-down and key-up are processed later on the UI thread.
-                PostMessage(handle, (uint)KEYBOARD_MSG.WM_KEYDOWN, (uint)letter, lParamDown);
-                PostMessage(handle, (uint)KEYBOARD_MSG.WM_KEYUP, (uint)letter, lParamUp);
+                PostMessage(handle, (uint)KEYBOARD_MSG.WM_KEYDOWN, letter, lParamDown);
+                PostMessage(handle, (uint)KEYBOARD_MSG.WM_KEYUP, letter, lParamUp);
             }
 
             public static void Keys(string command)
@@ -276,10 +276,6 @@ namespace DockPane2
             // The Idling sender is the UIApplication. This is the earliest point where one is
             // available.
             _uiapp = sender as UIApplication;
-            if (_uiapp != null)
-            {
-                UIDocument curdoc = _uiapp.ActiveUIDocument;
-            }
         }
 
         #region Plugin Startup and Shutdown
@@ -374,7 +370,7 @@ namespace DockPane2
             DebugPrint("==== Application_DocumentOpened");
             if (args.Status == RevitAPIEventStatus.Completed)
             {
-                var doc = args.Document as Document;
+                var doc = args.Document;
                 // The database of the model that is still active, which go replaces with the
                 // opened model's.
                 SNDB activeDB = sndb;
@@ -405,9 +401,7 @@ namespace DockPane2
         {
             if (e.Status != RevitAPIEventStatus.Completed)
                 return;
-            // The cast is redundant because e already has this type.
-            var docOpenArgs = (DocumentCreatedEventArgs)e;
-            var doc = docOpenArgs.Document as Document;
+            var doc = e.Document;
             CmdPaneVisibility.HideByApp();
             noteWindow.ClearNotePane();
 
@@ -423,7 +417,7 @@ namespace DockPane2
 
         private void Application_DocumentSaved(object sender, DocumentSavedEventArgs args)
         {
-            var doc = args.Document as Document;
+            var doc = args.Document;
             // Both handlers detach together, so whichever of Saved or SavedAs fires first handles
             // the document once.
             doc.DocumentSaved -= Application_DocumentSaved;
@@ -435,7 +429,7 @@ namespace DockPane2
 
         private void Application_DocumentSavedAs(object sender, DocumentSavedAsEventArgs args)
         {
-            var doc = args.Document as Document;
+            var doc = args.Document;
             doc.DocumentSaved -= Application_DocumentSaved;
             doc.DocumentSavedAs -= Application_DocumentSavedAs;
 
@@ -445,7 +439,7 @@ namespace DockPane2
 
         private void Application_DocumentSynced(object sender, DocumentSynchronizedWithCentralEventArgs args)
         {
-            var doc = args.Document as Document;
+            var doc = args.Document;
 
             currentAction.cmdType = CommandType.Sync;
             // Revit API work has to run inside the ExternalEvent handler. Raise only queues it and
@@ -593,13 +587,12 @@ namespace DockPane2
             {
                 // Abort current command, ESC
 
-                const int WM_KEYDOWN = 0x100;
                 const uint VK_ESCAPE = 0x1B;
 
                 // Escape is sent twice to leave a nested command as well as the placement tool
                 // itself. Both messages are queued, not handled here.
-                Press.PostMessage(pointer, WM_KEYDOWN, VK_ESCAPE, 0);
-                Press.PostMessage(pointer, WM_KEYDOWN, VK_ESCAPE, 0);
+                Press.PostMessage(pointer, (uint)Press.KEYBOARD_MSG.WM_KEYDOWN, VK_ESCAPE, 0);
+                Press.PostMessage(pointer, (uint)Press.KEYBOARD_MSG.WM_KEYDOWN, VK_ESCAPE, 0);
 
                 /// Process cleanup code in timed events later.
                 currentAction.cmdType = CommandType.SetNewNote;
@@ -616,11 +609,11 @@ namespace DockPane2
             {
                 // Only the first 8 characters of the title are read. "Keynotes" is exactly 8, so
                 // any title that starts with it also matches.
-                StringBuilder ClassName = new StringBuilder(9);
-                Win32.Functions.GetWindowText(hwnd, ClassName, 9);
+                StringBuilder title = new StringBuilder(9);
+                Win32.Functions.GetWindowText(hwnd, title, 9);
                 // The built-in dialog is closed only while this plugin is placing a note. At other
                 // times it stays usable.
-                if (ClassName.ToString() == "Keynotes" && currentAction.cmdType == CommandType.PlaceNote)
+                if (title.ToString() == "Keynotes" && currentAction.cmdType == CommandType.PlaceNote)
                 {
                     Win32.Functions.SendMessage(hwnd, Win32.Constants.WM_CLOSE, 0, 0);
                     DebugPrint("Dropped Revit Keynote Dialog");
@@ -684,7 +677,7 @@ namespace DockPane2
         {
             noteWindow = new Page1();
             paneId = new DockablePaneId(new Guid(GUID_pane));
-            a.RegisterDockablePane(paneId, BuildOptionStrings.getString(BuildOptionStrings.StringName.PaneTitle), noteWindow as IDockablePaneProvider);
+            a.RegisterDockablePane(paneId, BuildOptionStrings.getString(BuildOptionStrings.StringName.PaneTitle), noteWindow);
         }
 
         #endregion
