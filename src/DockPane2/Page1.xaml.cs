@@ -16,7 +16,7 @@ namespace DockPane2
     public partial class Page1 : Page, IDockablePaneProvider
     {
         internal List<string> changeTracker = new List<string>();
-        internal bool includeDeleted = new bool();
+        internal bool includeDeleted = false;
 
         List<string> ParentOptionNames = new List<string>();
         List<string> ExpandedUIDs = new List<string>();
@@ -33,7 +33,7 @@ namespace DockPane2
         public void SetupDockablePane(DockablePaneProviderData data)
         {
             // select and send to dokpane
-            data.FrameworkElement = this as FrameworkElement;
+            data.FrameworkElement = this;
 
             //changes
             AddButtonImage.Source = RibbonBuilder.GetBitmapImage(typeof(App).Assembly,
@@ -175,8 +175,7 @@ namespace DockPane2
         /// </summary>
         private void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
-            var tree = NoteTree;
-            var item = (TreeViewItem)tree.SelectedItem;
+            var item = (TreeViewItem)NoteTree.SelectedItem;
             if (item == null)
             {
                 return;
@@ -212,8 +211,7 @@ namespace DockPane2
         /// </summary>
         private void RestoreButton_Click(object sender, RoutedEventArgs e)
         {
-            var tree = NoteTree;
-            var item = (TreeViewItem)tree.SelectedItem;
+            var item = (TreeViewItem)NoteTree.SelectedItem;
             if (item == null)
             {
                 return;
@@ -260,8 +258,7 @@ namespace DockPane2
             note_contents.Text = "Enter note contents here. Select note category or parent above to nest note.\n\nFor a new category, leave this text box completely empty.";
             note_lastEdit_DateTime.Text = "creating new note - unsaved";
 
-            var tree = NoteTree;
-            var item = (TreeViewItem)tree.SelectedItem;
+            var item = (TreeViewItem)NoteTree.SelectedItem;
             if (item != null)
             {
                 noteData selectedNote = App.sndb.notes.FirstOrDefault(noteData => noteData._id == item.Uid);
@@ -271,15 +268,15 @@ namespace DockPane2
                     // If the selected note is itself a parent option (a category), the new note is
                     // nested under it. Otherwise it gets the selected note's parent, becoming a
                     // sibling.
-                    if (cm.Contains(cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid.ToString() == selectedNote._id)))
+                    if (cm.Contains(cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid == selectedNote._id)))
                     {
                         note_parent.Text = selectedNote._id;
-                        note_parent.SelectedItem = cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid.ToString() == selectedNote._id);
+                        note_parent.SelectedItem = cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid == selectedNote._id);
                     }
                     else
                     {
                         note_parent.Text = selectedNote.parent;
-                        note_parent.SelectedItem = cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid.ToString() == selectedNote.parent);
+                        note_parent.SelectedItem = cm.FirstOrDefault(ComboBoxItem => ComboBoxItem.Uid == selectedNote.parent);
                     }
                 }
             }
@@ -359,8 +356,7 @@ namespace DockPane2
             //selected and parent op 
             App.currentAction.cmdData = App.sndb.notes.FirstOrDefault(noteData => noteData._id == label_UID.Text);
 
-            var o = note_parent.SelectedIndex; 
-            var selected = (ComboBoxItem)note_parent.Items[o];
+            var selected = (ComboBoxItem)note_parent.Items[note_parent.SelectedIndex];
 
             // The parent-state check applies only to an existing active note with a non-root
             // parent. New or inactive notes skip it.
@@ -429,8 +425,7 @@ namespace DockPane2
         /// </summary>
         internal void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var tree = sender as TreeView;
-            this.FindSelection(tree);
+            this.FindSelection(sender as TreeView);
         }
 
         /// <summary>
@@ -531,9 +526,6 @@ namespace DockPane2
         /// </summary>
         internal void RebuildTree()
         {
-            DateTime now = DateTime.Now;
-            TimeSpan tsp = DateTime.Now - now;
-
             // Only the roots are sorted here. Children are sorted per parent in GetChildren.
             var rootNotes = App.sndb.notes.Where(noteData => noteData.parent == "0").OrderBy(noteData => noteData.tag).ToList();
             var childNotes = App.sndb.notes.Where(noteData => noteData.parent != "0").ToList();
@@ -545,8 +537,6 @@ namespace DockPane2
                 rootNotes.RemoveAll(noteData => noteData._active == false);
                 childNotes.RemoveAll(noteData => noteData._active == false);
             }
-
-            tsp = DateTime.Now - now;
 
 
             // A child whose parent is not in either list (filtered out as inactive, or absent) is
@@ -620,14 +610,10 @@ namespace DockPane2
             // top level.
             note_parent.Items.Add(root);
 
-            tsp = DateTime.Now - now;
-
             foreach (var item in rootNotes)
             {
                 NoteTree.Items.Add(RecursiveItemGeneration(item, childNotes)); //(yuck)
             }
-
-            tsp = DateTime.Now - now;
         }
 
         /// <summary>
@@ -652,11 +638,7 @@ namespace DockPane2
 
             var children = potential_children.Where(noteData => noteData.parent == parent._id).ToList();
 
-            if (children.Count() > 0)
-                children.OrderBy(noteData => noteData.tag);
-
-            var otherChildren = children.OrderBy(noteData => noteData.tag);
-            return otherChildren.ToList();
+            return children.OrderBy(noteData => noteData.tag).ToList();
         }
 
 
@@ -827,7 +809,7 @@ namespace DockPane2
             // The parent dropdown is matched by Uid against the note's parent id, so it shows the
             // ComboBoxItem built for that parent.
             var cm = note_parent.Items.OfType<ComboBoxItem>();
-            note_parent.SelectedItem = cm.First(ComboBoxItem => ComboBoxItem.Uid.ToString() == note.parent);
+            note_parent.SelectedItem = cm.First(ComboBoxItem => ComboBoxItem.Uid == note.parent);
             label_UID.Text = note._id;
 
             // Setting the fields above raises the TextChanged and SelectionChanged handlers, which
@@ -982,8 +964,7 @@ namespace DockPane2
         void RevertSelection()
         {
             ClearNotePane();
-            var tree = NoteTree;
-            var item = (TreeViewItem) tree.SelectedItem;
+            var item = (TreeViewItem)NoteTree.SelectedItem;
 
             if (item != null)
             {
