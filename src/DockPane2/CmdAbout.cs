@@ -28,8 +28,6 @@ namespace DockPane2
       ref string message,
       ElementSet elements)
     {
-      bool doDebug = System.Diagnostics.Debugger.IsAttached;
-
       string str = "";
       str += "Simple Tabbed & Integrated Keynotes for Revit\n";
       str += "Copyright: 2020 SolviNex LLC\n";
@@ -57,7 +55,7 @@ namespace DockPane2
 
       TaskDialog dialog = new TaskDialog(BuildOptionStrings.getString(BuildOptionStrings.StringName.PaneTitle));
       dialog.MainInstruction = BuildOptionStrings.getString(BuildOptionStrings.StringName.PaneTitle) + " v" 
-        + string.Format("{0}", App.SNDB_version.Truncate(App.SNDB_version.LastIndexOf('.')));
+        + App.SNDB_version.Truncate(App.SNDB_version.LastIndexOf('.'));
       dialog.MainContent = str;
       dialog.CommonButtons = TaskDialogCommonButtons.Ok;
 

@@ -114,7 +114,7 @@ namespace DockPane2
             Util.RefreshRevitKeynoteTable(doc);
 
             List<noteData> notesPackage = new List<noteData>();
-            KeyBasedTreeEntryTable dataTable = KeynoteTable.GetKeynoteTable(doc) as KeyBasedTreeEntryTable;
+            KeyBasedTreeEntryTable dataTable = KeynoteTable.GetKeynoteTable(doc);
             KeyBasedTreeEntries treeFromInRvt = dataTable.GetKeyBasedTreeEntries();
 
             // autoimport custom keynotes

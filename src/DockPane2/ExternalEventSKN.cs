@@ -242,9 +242,7 @@ namespace DockPane2
                   break;
                case CommandType.Wait: break;
             }
-            DateTime sw = DateTime.Now;
-            TimeSpan swCount = sw - start;
-            App.DebugPrint("##   External event time: " + swCount.TotalMilliseconds.ToString());
+            App.DebugPrint("##   External event time: " + (DateTime.Now - start).TotalMilliseconds.ToString());
             #region Sinc updates @ end of ExternalEventHandler 
             // Worked-shared and cloud models give up the elements and standard worksets this user
             // borrowed, so other users can edit them.
@@ -365,11 +363,9 @@ namespace DockPane2
          // return selected note
          if (selectedRevert != null)
          {
-            TreeView noteTree;
             noteData activeLine;
 
             selectedRevert.IsSelected = true;
-            noteTree = App.noteWindow.NoteTree;
             activeLine = App.sndb.notes.FirstOrDefault(noteData => noteData._id == selectedRevert.Uid);
             if (activeLine != null)
             {
