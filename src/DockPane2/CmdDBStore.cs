@@ -32,17 +32,17 @@ namespace DockPane2
             if (force) { header += "  -- FORCED"; }
             App.DebugPrint(header);
 
-            SNDBStorage schema = new SNDBStorage();
+            SNDBStorage storage = new SNDBStorage();
 
             if (force)
             {
-                schema.WriteDB(doc, App.sndb);
+                storage.WriteDB(doc, App.sndb);
             }
             else
             {
                 if (!App.isRestricted && !App.UserDeclinedInit.Contains(doc.Title))
                 {
-                    schema.WriteDB(doc, App.sndb);
+                    storage.WriteDB(doc, App.sndb);
                 }
             }
         }

@@ -444,19 +444,19 @@ namespace DockPane2
                 Brush darkGreen = new SolidColorBrush(Color.FromRgb(0, 50, 0));
                 Brush fadeRed = new SolidColorBrush(Color.FromRgb(255, 235, 235));
                 Brush darkRed = new SolidColorBrush(Color.FromRgb(50, 0, 0));
-                Brush Trans = Brushes.WhiteSmoke;
-                Brush avgText = Brushes.Gray;
+                Brush background = Brushes.WhiteSmoke;
+                Brush foreground = Brushes.Gray;
                 TextDecorationCollection fontEffect = new TextDecorationCollection();
                 if (masterList.changeFlag[i] == -1)
                 {
-                    Trans = fadeRed;
-                    avgText = darkRed;
+                    background = fadeRed;
+                    foreground = darkRed;
                     fontEffect = TextDecorations.Strikethrough;
                 }
                 if (masterList.changeFlag[i] == 1)
                 {
-                    Trans = fadeGreen;
-                    avgText = darkGreen;
+                    background = fadeGreen;
+                    foreground = darkGreen;
                 }
 
                 Run space = new Run();
@@ -467,7 +467,7 @@ namespace DockPane2
                 // while the gap at a boundary stays plain.
                 if (masterList.changeFlag[i] == prev)
                 {
-                    space.Background = Trans;
+                    space.Background = background;
                     space.TextDecorations = fontEffect;
                 }
                 if (prev != 2)
@@ -479,8 +479,8 @@ namespace DockPane2
 
                 Run word = new Run();
                 word.Text = masterList.wordList[i];
-                word.Background = Trans;
-                word.Foreground = avgText;
+                word.Background = background;
+                word.Foreground = foreground;
                 word.TextDecorations = fontEffect;
                 details.Inlines.Add(word);
 
@@ -498,11 +498,8 @@ namespace DockPane2
         {
             revisionHistory reviseText = new revisionHistory();
             string[] spaces = new string[] { " " };
-            List<string> SB = newVersion.Split(spaces, StringSplitOptions.RemoveEmptyEntries).ToList(); //treat words like characters
-            List<string> SA = oldVersion.Split(spaces, StringSplitOptions.RemoveEmptyEntries).ToList();
-
-            List<string> textB = SB.ToList();
-            List<string> textA = SA.ToList();
+            List<string> textB = newVersion.Split(spaces, StringSplitOptions.RemoveEmptyEntries).ToList(); //treat words like characters
+            List<string> textA = oldVersion.Split(spaces, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             //marks corresponding changes in the text
             int PA = 0;

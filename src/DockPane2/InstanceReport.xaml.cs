@@ -36,10 +36,10 @@ namespace DockPane2
 			}
 
 			var cbox = new ComboBox();
-			foreach (var noteData1 in App.sndb.notes.Where(noteData => noteData._active))
+			foreach (var note in App.sndb.notes.Where(noteData => noteData._active))
 			{
 				var comboBoxItem = new ComboBoxItem();
-				comboBoxItem.Content = noteData1.tag;
+				comboBoxItem.Content = note.tag;
 				comboBoxItem.VerticalAlignment = VerticalAlignment.Center;
 				cbox.Items.Add(comboBoxItem);
 			}
@@ -48,20 +48,20 @@ namespace DockPane2
 			{
 				// The index of the new row equals the row count before it is added, so the first
 				// instance goes in row 0.
-				var rowDef = containerGrid.RowDefinitions.Count;
-				var rr = new RowDefinition();
-				rr.Height = new GridLength(20);
-				containerGrid.RowDefinitions.Add(rr);
+				var row = containerGrid.RowDefinitions.Count;
+				var rowDef = new RowDefinition();
+				rowDef.Height = new GridLength(20);
+				containerGrid.RowDefinitions.Add(rowDef);
 
 				// add rectangle first
 				var rect = new Rectangle();
 				// Rows alternate shading: even row indexes get a light gray fill, odd ones stay
 				// unfilled, so rows 0, 2, 4 are gray.
-				if (rowDef % 2 == 0)
+				if (row % 2 == 0)
 				{
 					rect.Fill = Brushes.LightGray;
 				}				
-				Grid.SetRow(rect, rowDef);
+				Grid.SetRow(rect, row);
 				Grid.SetColumn(rect, 0);
 				Grid.SetColumnSpan(rect, 7);
 
@@ -73,29 +73,29 @@ namespace DockPane2
 				var border = new Border();
 				border.BorderThickness = new Thickness(1);
 				border.BorderBrush = Brushes.Gray;
-				Grid.SetRow(border, rowDef);
+				Grid.SetRow(border, row);
 				Grid.SetColumn(border, 0);
 				Grid.SetColumnSpan(border, 7);
 				containerGrid.Children.Add(border);
 
 				// then text fields
-				var tb1 = new TextBlock();
+				var viewName = new TextBlock();
 				var referencedView = doc.GetElement(noteTag.OwnerViewId) as Autodesk.Revit.DB.View;
-				Grid.SetColumn(tb1, 4);
-				Grid.SetRow(tb1, rowDef);
-				tb1.Padding = new Thickness(5);
-				tb1.VerticalAlignment = VerticalAlignment.Center;
-				tb1.Text = referencedView.Name;
-				tb1.Tag = referencedView.UniqueId;
-				tb1.ToolTip = "Click to open referenced view";
-				tb1.MouseLeftButtonUp += jumpBut_Click;
-				containerGrid.Children.Add(tb1);
+				Grid.SetColumn(viewName, 4);
+				Grid.SetRow(viewName, row);
+				viewName.Padding = new Thickness(5);
+				viewName.VerticalAlignment = VerticalAlignment.Center;
+				viewName.Text = referencedView.Name;
+				viewName.Tag = referencedView.UniqueId;
+				viewName.ToolTip = "Click to open referenced view";
+				viewName.MouseLeftButtonUp += jumpBut_Click;
+				containerGrid.Children.Add(viewName);
 
 				// Add the two buttons
 				var deleteBut = new Button();
 				var deleteImage = new Image();
 				Grid.SetColumn(deleteBut, 0);
-				Grid.SetRow(deleteBut, rowDef);
+				Grid.SetRow(deleteBut, row);
 				var delButGrid = new Grid();
 				delButGrid.RowDefinitions.Add(new RowDefinition());
 				delButGrid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -116,7 +116,7 @@ namespace DockPane2
 				var referenceBut = new Button();
 				var referenceImage = new Image();
 				Grid.SetColumn(referenceBut, 1);
-				Grid.SetRow(referenceBut, rowDef);
+				Grid.SetRow(referenceBut, row);
 				var referenceButGrid = new Grid();
 				referenceButGrid.RowDefinitions.Add(new RowDefinition());
 				referenceButGrid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -140,26 +140,26 @@ namespace DockPane2
 				// it stays disabled, so it only displays the selected keynote.
 				newCbx.ItemsSource = cbox.Items;
 				Grid.SetColumn(newCbx, 2);
-				Grid.SetRow(newCbx, rowDef);
+				Grid.SetRow(newCbx, row);
 				newCbx.SelectedItem = newCbx.Items.OfType<ComboBoxItem>().FirstOrDefault(ComboBoxItem => (string)ComboBoxItem.Content == activeNote.tag);
 				newCbx.IsEnabled = false;
 				containerGrid.Children.Add(newCbx);
 				
 				// add tagged element name
 				var tagSource = noteTag.GetTaggedLocalElement();
-				var tb4 = new TextBlock();
-				Grid.SetColumn(tb4, 3);
-				Grid.SetRow(tb4, rowDef);
-				tb4.Padding = new Thickness(5);
-				tb4.VerticalAlignment = VerticalAlignment.Center;
+				var elementName = new TextBlock();
+				Grid.SetColumn(elementName, 3);
+				Grid.SetRow(elementName, row);
+				elementName.Padding = new Thickness(5);
+				elementName.VerticalAlignment = VerticalAlignment.Center;
 				// A tag on an element of a linked model has no local element; it reads "n/a".
-				tb4.Text = tagSource == null ? "n/a" : tagSource.Name;
-				containerGrid.Children.Add(tb4);
+				elementName.Text = tagSource == null ? "n/a" : tagSource.Name;
+				containerGrid.Children.Add(elementName);
 
 				// add sheet number
 				var sheetName = new TextBlock();
 				Grid.SetColumn(sheetName, 5);
-				Grid.SetRow(sheetName, rowDef);
+				Grid.SetRow(sheetName, row);
 				sheetName.Padding = new Thickness(5);
 				sheetName.VerticalAlignment = VerticalAlignment.Center;
 				sheetName.Text = referencedView.get_Parameter(BuiltInParameter.VIEWPORT_SHEET_NUMBER).AsString();
@@ -185,22 +185,22 @@ namespace DockPane2
 				}
 
 				// add note tag text
-				var tb5 = new TextBlock();
-				Grid.SetColumn(tb5, 6);
-				Grid.SetRow(tb5, rowDef);
-				tb5.Padding = new Thickness(5);
-				tb5.VerticalAlignment = VerticalAlignment.Center;
+				var tagText = new TextBlock();
+				Grid.SetColumn(tagText, 6);
+				Grid.SetRow(tagText, row);
+				tagText.Padding = new Thickness(5);
+				tagText.VerticalAlignment = VerticalAlignment.Center;
 				// The "n/a" text set above doubles as the marker for an unplaced view, and that
 				// row shows "--" in place of the tag text.
 				if (sheetName.Text == "n/a")
 				{
-					tb5.Text = "--";
+					tagText.Text = "--";
 				}
 				else
 				{
-					tb5.Text = noteTag.TagText;
+					tagText.Text = noteTag.TagText;
 				}
-				containerGrid.Children.Add(tb5);
+				containerGrid.Children.Add(tagText);
 
 				// The sheet cell is added last because its Text and Tag are only settled after the
 				// sheet lookup.
