@@ -65,7 +65,7 @@ namespace DockPane2
         internal static string availableVersion { get; set; } = null;
 
         /// <summary>
-        /// Never read or written by the code shown.
+        /// Not used.
         /// </summary>
         static bool _activated = false;
 

@@ -144,7 +144,7 @@ namespace DockPane2
             List<string> t_key = new List<string>();    // tag
             List<string> t_txt = new List<string>();    // note text
             List<string> t_prt = new List<string>();    // parent tag
-            List<long> t_id1 = new List<long>();        // id
+            List<long> t_id = new List<long>();         // id
             // Ids are consecutive values from one timestamp, so entries read in one pass get
             // distinct ids, e.g. stamp, stamp+1, stamp+2.
             long stamp = Util.GetTimestamp(DateTime.Now);
@@ -153,13 +153,13 @@ namespace DockPane2
                 t_key.Add(keynote.Key);
                 t_txt.Add(keynote.KeynoteText);
                 t_prt.Add(keynote.ParentKey);
-                t_id1.Add(stamp++);
+                t_id.Add(stamp++);
             }
 
             // convert data to workable app format
             string histNote = "Import from .txt (" + App.currentUser + ")";
             long parentID = 0;
-            for (int i = 0; i < t_id1.Count; i++)
+            for (int i = 0; i < t_id.Count; i++)
             {
                 // Reset on every entry so that a top-level entry does not inherit the previous
                 // entry's parent.
@@ -168,9 +168,9 @@ namespace DockPane2
                 {
                     // A parent key must match a tag read in this same pass. If it does not,
                     // IndexOf returns -1 and the indexer throws.
-                    parentID = t_id1[t_key.IndexOf(t_prt[i])];
+                    parentID = t_id[t_key.IndexOf(t_prt[i])];
                 }
-                noteData n = new noteData(t_key[i], t_txt[i], parentID.ToString(), histNote, t_id1[i].ToString());
+                noteData n = new noteData(t_key[i], t_txt[i], parentID.ToString(), histNote, t_id[i].ToString());
                 // The parent tag is kept next to the id so that CmdReconcile can resolve the
                 // parent again by tag.
                 n.parentTag = t_prt[i];

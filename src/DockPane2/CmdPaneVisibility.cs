@@ -33,8 +33,8 @@ namespace DockPane2
          Document thisDoc = commandData.Application.ActiveUIDocument.Document;
          // The last dot-separated part of the path is taken as the extension; an unsaved document
          // has an empty path, so that part is empty and fails the check.
-         string[] docVersionCheck = thisDoc.PathName.Split('.');
-         if (docVersionCheck[docVersionCheck.Length - 1].ToUpper() != "RVT")
+         string[] pathParts = thisDoc.PathName.Split('.');
+         if (pathParts[pathParts.Length - 1].ToUpper() != "RVT")
          {
             // not a doc this app can work with
             App.DebugPrint("     Not an RVT project file, do not allow pane to show");
